@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Hts.App.Panels;
+
+public partial class RankingPanel : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the markup; the panel needs no handlers.
+    /// </summary>
+    public RankingPanel()
+    {
+        InitializeComponent();
+    }
+}
