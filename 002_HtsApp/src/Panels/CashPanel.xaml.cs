@@ -6,7 +6,7 @@ public partial class CashPanel : UserControl
 {
     public CashPanel()
     {
-        // Loads the empty grid declared in the XAML.
+        // Loads the deposit/withdrawal form and history grid declared in the XAML.
         InitializeComponent();
     }
 }
