@@ -67,7 +67,7 @@ public static class MockData
     /// Times are taken from DateTime.Now when the class is first initialised, so entries age while
     /// the app runs.
     /// </summary>
-    public static IReadOnlyList<MockPosition> Positions { get; } =
+    public static List<MockPosition> Positions { get; } =
     [
         new MockPosition
         {

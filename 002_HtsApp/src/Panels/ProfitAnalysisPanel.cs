@@ -46,8 +46,8 @@ public partial class ProfitAnalysisPanel : System.Windows.Controls.UserControl
         // With no points the plot stays empty, but the font and frame styling below still apply.
         if (vm.EquityCurve.Count > 0)
         {
-            double[] xs = vm.EquityCurve.Select(p => p.Time).ToArray();
-            double[] ys = vm.EquityCurve.Select(p => p.CumulativeProfit).ToArray();
+            double[] xs = vm.EquityCurve.Select(p => p.x).ToArray();
+            double[] ys = vm.EquityCurve.Select(p => p.y).ToArray();
             var line = plot.Add.Scatter(xs, ys);
             line.MarkerSize = 3;
             line.LineWidth = 1.5f;

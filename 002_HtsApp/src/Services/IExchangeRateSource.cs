@@ -4,7 +4,6 @@ using Hts.App.Panels;
 using Hts.App.ViewModels;
 using Hts.Core;
 using Velopack;
-using Hts.App.Themes;
 
 namespace Hts.App.Services;
 

@@ -79,8 +79,7 @@ public sealed class MockOrderStoreOrderService : IOrderService
 
     public Task<string> ClearAsync(string orderCode, CancellationToken cancellationToken = default)
     {
-        // Positions are cleared only when the sample data is backed by a List; any other
-        // collection type is left untouched.
+        // The sample positions are a List, so the cleared row is removed from it.
         if (MockData.Positions is List<MockPosition> positions)
         {
             var posIndex = positions.FindIndex(p => p.OrderCode == orderCode);

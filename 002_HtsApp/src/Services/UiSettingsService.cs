@@ -7,14 +7,6 @@ using System.Windows;
 
 namespace Hts.App.Services;
 
-public enum UiFontLevel
-{
-    Small,
-    Medium,
-    Large,
-    ExtraLarge,
-}
-
 /// <summary>文字サイズの設定。端末ごと (%LocalAppData%\Hts) に保持し、起動時に復元する。</summary>
 public sealed class UiSettingsService
 {

@@ -35,7 +35,7 @@ public static class DetachedWindowManager
         var dpi = PresentationSource.FromVisual(source)?.CompositionTarget?.TransformToDevice ?? Matrix.Identity;
         // Screen points are in device pixels and are divided by the DPI scale to get DIPs; at 150%
         // scale a point at 300 becomes 200. The panel size is already in DIPs.
-        var deviceRect = new Rect(topLeft.X / dpi.M11, topLeft.Y / dpi.M11, panel.Width, panel.Height);
+        var deviceRect = new Rect(topLeft.X / dpi.M11, topLeft.Y / dpi.M22, panel.Width, panel.Height);
         UndockAt(panel, deviceRect);
     }
 

@@ -130,15 +130,15 @@ public partial class MainWindow : Window
         // Keys typed into a TextBox are left alone so function keys there do not fire orders.
         if (System.Windows.Input.Keyboard.FocusedElement is System.Windows.Controls.TextBox)
             return;
-        switch (e.Key)
+        switch (e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key)
         {
             case System.Windows.Input.Key.F10:
-                // F10 asks only the active request to order; F11 asks without that limit.
-                _hotkeyBus.RequestOrder(activeRequestOnly: true);
+                // F10 buys; F11 sells.
+                _hotkeyBus.RequestOrder(isBuy: true);
                 e.Handled = true;
                 break;
             case System.Windows.Input.Key.F11:
-                _hotkeyBus.RequestOrder(activeRequestOnly: false);
+                _hotkeyBus.RequestOrder(isBuy: false);
                 e.Handled = true;
                 break;
             case System.Windows.Input.Key.F12:

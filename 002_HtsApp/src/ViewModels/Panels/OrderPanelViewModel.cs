@@ -63,7 +63,7 @@ public partial class OrderPanelViewModel : ObservableObject
     /// Fallback KRW rates for USD and HKD, used until LoadExchangeRateAsync replaces them. They
     /// stay in place if that load fails.
     /// </summary>
-    private ExchangeRateQuote _rateQuote = new(1400m, 180m);
+    private ExchangeRateQuote _rateQuote = new(1400m, 180m, null);
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SymbolName), nameof(TickValueText),
@@ -466,16 +466,16 @@ public partial class OrderPanelViewModel : ObservableObject
         if (Symbol is null) return;
         var qty = StopOrderQuantity();
         var result = await _stopOrderDialog.AskAsync(new StopOrderDialogParams(
-            Symbol: Symbol.EffectiveName,
-            SideLabel: IsBuy ? "매수" : "매도",
+            StName: Symbol.EffectiveName,
+            SideText: IsBuy ? "매수" : "매도",
             IsBuy: IsBuy,
             Quantity: qty,
-            Price: Price,
+            AvgPrice: Price,
             CurrentPrice: CurrentPrice ?? Price,
-            SettlementPrice: 0m,
+            ProfitLoss: 0m,
             TickSize: TickSize(),
-            PointKrw: qty > 0 ? Symbol.StTickValue * AppliedRate * qty : null,
-            ForceMarket: false,
+            KrwPerTick: qty > 0 ? Symbol.StTickValue * AppliedRate * qty : null,
+            IsModify: false,
             InitialProfit: StopProfit,
             InitialLoss: StopLoss));
         if (result is null)
