@@ -6,7 +6,7 @@ public partial class AccountPanel : UserControl
 {
     public AccountPanel()
     {
-        // Loads the three grids declared in the XAML.
+        // Loads the summary, the tab toggles and the four grids declared in the XAML.
         InitializeComponent();
     }
 }
