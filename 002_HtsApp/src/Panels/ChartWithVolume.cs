@@ -17,6 +17,8 @@ namespace Hts.App.Panels;
 public partial class ChartWithVolume : UserControl
 {
     private static readonly Brush ChipActiveBrush = new SolidColorBrush(Color.FromRgb(31, 43, 71));
+    private static readonly ScottPlot.Color UpColor = ScottPlot.Color.FromHex("#DC3A3A");
+    private static readonly ScottPlot.Color DownColor = ScottPlot.Color.FromHex("#1B5BD7");
 
     public static readonly DependencyProperty PriceTextProperty =
         DependencyProperty.Register(nameof(PriceText), typeof(string), typeof(ChartWithVolume));
@@ -627,6 +629,195 @@ public partial class ChartWithVolume : UserControl
         }
     }
 
+    /// <summary>
+    /// 캔들로 가격·거래량·보조지표 창을 다시 그린다. 빈 목록이면 축만 초기화한다.
+    /// </summary>
+    public void Draw(IReadOnlyList<MockCandle> candles, double? last, double? prevClose, ChartKind kind)
+    {
+        // The anchor compares the new list with the previous one, so it runs before the list is
+        // stored.
+        if (candles.Count > 0)
+            UpdateViewAnchor(candles);
+
+        _candles = candles;
+        _lastPrice = last;
+        _prevClose = prevClose;
+        _kind = kind;
+        CheckPriceAlerts(last);
+
+        PriceText = last is double shown ? shown.ToString("#,##0.##") : string.Empty;
+        if (last is double price && prevClose is double prev && prev != 0)
+        {
+            double diff = price - prev;
+            string sign = diff >= 0 ? "+" : "-";
+            ChangeText = $"{sign}{Math.Abs(diff):#,##0.##} ({sign}{Math.Abs(diff / prev * 100):N2}%)";
+            ChangeBrush = PriceTagBrush = diff >= 0 ? UiBrushes.Up : UiBrushes.Down;
+        }
+        else
+        {
+            ChangeText = string.Empty;
+            ChangeBrush = PriceTagBrush = UiBrushes.Neutral;
+        }
+
+        WpfPlot[] plots = { PricePlot, VolumePlot, RsiPlot, MacdPlot };
+        foreach (var plot in plots)
+        {
+            plot.Plot.Clear();
+            ChartFont.Apply(plot.Plot);
+            ChartDrawing.FadeFrame(plot.Plot);
+        }
+
+        if (candles.Count == 0)
+        {
+            foreach (var plot in plots)
+            {
+                ResetAxes(plot.Plot);
+                plot.Refresh();
+            }
+            UpdatePriceTag(null);
+            GoLatestButton.Visibility = Visibility.Collapsed;
+            return;
+        }
+
+        var pricePlot = PricePlot.Plot;
+        if (kind == ChartKind.Line)
+        {
+            double[] xs = Enumerable.Range(0, candles.Count).Select(i => (double)i).ToArray();
+            var line = pricePlot.Add.Scatter(xs, candles.Select(c => c.Ohlc.Close).ToArray());
+            line.MarkerSize = 0;
+            line.LineWidth = 1.5f;
+            line.LineColor = ScottPlot.Color.FromHex("#1D2939");
+        }
+        else
+        {
+            var candlePlot = pricePlot.Add.Candlestick(ChartDrawing.ToIndexedOhlcs(candles));
+            candlePlot.RisingColor = UpColor;
+            candlePlot.FallingColor = DownColor;
+        }
+
+        ScottPlot.Color[] maColors = { ChartDrawing.Ma5Color, ChartDrawing.Ma20Color, ChartDrawing.Ma60Color, ChartDrawing.Ma120Color };
+        for (int i = 0; i < _maPeriods.Length; i++)
+        {
+            if (_maEnabled[i])
+                ChartDrawing.AddPriceMovingAverage(pricePlot, candles, _maPeriods[i], maColors[i]);
+        }
+
+        if (_showBollinger)
+            ChartDrawing.AddBollingerBands(pricePlot, candles);
+
+        foreach (var alert in _alerts)
+            pricePlot.Add.HorizontalLine(alert.Price, 1f, ScottPlot.Color.FromHex("#F5A623"), ScottPlot.LinePattern.Dashed);
+
+        AddHighLowAnnotations(pricePlot, candles);
+        AddExecutionMarkers(pricePlot, candles);
+
+        if (_showVolume)
+        {
+            var bars = new List<ScottPlot.Bar>(candles.Count);
+            for (int i = 0; i < candles.Count; i++)
+            {
+                var ohlc = candles[i].Ohlc;
+                bars.Add(new ScottPlot.Bar
+                {
+                    Position = i,
+                    ValueBase = 0,
+                    Value = candles[i].Volume,
+                    FillColor = ohlc.Close >= ohlc.Open ? UpColor : DownColor,
+                    LineWidth = 0,
+                    Size = ChartDrawing.CandleWidth,
+                });
+            }
+            VolumePlot.Plot.Add.Bars(bars);
+            // Volume averages follow the first two price average slots.
+            for (int i = 0; i < 2; i++)
+            {
+                if (_maEnabled[i])
+                    ChartDrawing.AddVolumeMovingAverage(VolumePlot.Plot, candles, _maPeriods[i], maColors[i]);
+            }
+        }
+
+        if (_showRsi)
+            ChartDrawing.AddRsi(RsiPlot.Plot, candles);
+
+        if (_showMacd)
+        {
+            var (macd, signal) = ChartDrawing.AddMacd(MacdPlot.Plot, candles);
+            // The MACD pane is kept symmetric around zero, sized by the largest line or histogram
+            // value.
+            double range = 0;
+            for (int i = 0; i < candles.Count; i++)
+            {
+                if (macd[i] is not double m)
+                    continue;
+                range = Math.Max(range, Math.Abs(m));
+                if (signal[i] is double s)
+                    range = Math.Max(range, Math.Max(Math.Abs(s), Math.Abs(m - s)));
+            }
+            _macdYRange = range > 0 ? range : 1;
+        }
+
+        foreach (var plot in plots)
+            ChartDrawing.ApplyIndexTicks(plot.Plot, candles);
+
+        ApplyViewRange();
+    }
+
+    /// <summary>
+    /// 보기 범위(_viewEndIndex, _visibleCount)를 모든 창에 같은 x 범위로 적용하고, y 범위는 보이는
+    /// 캔들에 맞춘다. 드래그 중에는 다시 그리지 않고 이 메서드만 불린다.
+    /// </summary>
+    private void ApplyViewRange()
+    {
+        if (_candles.Count == 0)
+            return;
+
+        int viewEnd = Math.Min(_viewEndIndex ?? _candles.Count, _candles.Count);
+        int viewStart = _visibleCount is int visible ? Math.Max(0, viewEnd - visible) : 0;
+        // The end time lets UpdateViewAnchor find the same place again after an interval change.
+        _viewEndTime = _viewEndIndex.HasValue ? _candles[viewEnd - 1].Ohlc.DateTime : null;
+
+        double low = double.MaxValue;
+        double high = double.MinValue;
+        double maxVolume = 0;
+        for (int i = viewStart; i < viewEnd; i++)
+        {
+            low = Math.Min(low, _candles[i].Ohlc.Low);
+            high = Math.Max(high, _candles[i].Ohlc.High);
+            maxVolume = Math.Max(maxVolume, _candles[i].Volume);
+        }
+
+        // Room above and below for the high/low labels; a flat range still gets some height.
+        double pad = high > low ? (high - low) * 0.08 : Math.Max(Math.Abs(high) * 0.01, 1);
+        double bottom = low - pad;
+        double top = high + pad;
+        double left = viewStart - 0.5;
+        double right = viewEnd - 0.5 + ChartDrawing.RightMarginFor(viewEnd - viewStart);
+
+        // Only the lowest visible pane shows the time labels.
+        WpfPlot bottomPlot = _showMacd ? MacdPlot : _showRsi ? RsiPlot : _showVolume ? VolumePlot : PricePlot;
+        float rightGutter = EstimateLabelGutter(bottom, top, maxVolume);
+        var panes = new (WpfPlot Plot, double Bottom, double Top)[]
+        {
+            (PricePlot, bottom, top),
+            (VolumePlot, 0, maxVolume > 0 ? maxVolume * 1.1 : 1),
+            (RsiPlot, 0, 100),
+            (MacdPlot, -_macdYRange * 1.1, _macdYRange * 1.1),
+        };
+        foreach (var (plot, yBottom, yTop) in panes)
+        {
+            bool showsTime = plot == bottomPlot;
+            plot.Plot.Axes.Bottom.TickLabelStyle.IsVisible = showsTime;
+            ChartDrawing.ApplyFixedLayout(plot.Plot, plot.DisplayScale,
+                showsTime ? ChartDrawing.BottomGutterXLabels : ChartDrawing.BottomGutterPlain, rightGutter);
+            plot.Plot.Axes.SetLimits(left, right, yBottom, yTop);
+            ChartDrawing.MoveYAxisToRight(plot.Plot, yBottom, yTop);
+            plot.Refresh();
+        }
+
+        UpdatePriceTag(_lastPrice);
+        GoLatestButton.Visibility = _viewEndIndex.HasValue ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     private static void ResetAxes(ScottPlot.Plot plot)
     {
         plot.Axes.Bottom.TickGenerator = new ScottPlot.TickGenerators.NumericAutomatic();
@@ -818,7 +1009,7 @@ public partial class ChartWithVolume : UserControl
             PriceTag.Visibility = Visibility.Visible;
             // ActualHeight is the tag's height from the last layout pass, used to centre the tag
             // on the price.
-            Canvas.SetTop(PriceTag, Math.Max(0, pixel.Y - PriceTag.ActualHeight / 2));
+            Canvas.SetTop(PriceTag, Math.Max(0, pixel.Y / PricePlot.DisplayScale - PriceTag.ActualHeight / 2));
         }
         catch
         {
