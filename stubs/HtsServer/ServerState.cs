@@ -750,7 +750,7 @@ public sealed partial class ServerState
     }
 
     /// <summary>
-    /// A stock's last price and its minute (2 days) and daily (3 years) bars. The history is a seeded
+    /// A stock's last price and its minute (10 days) and daily (3 years) bars. The history is a seeded
     /// walk in whole ticks that ends at the data file's price, today opening at the previous close;
     /// every trade after that updates the current bars.
     /// </summary>
@@ -763,7 +763,7 @@ public sealed partial class ServerState
             PrevClose = seed.PrevClose;
             var random = new Random(seed.Info.Id);
             var step = (double)Step(seed.Info);
-            Minutes = Walk(random, (double)Last, null, step, 3, nowUnix - nowUnix % 60, 60, 2 * 1440);
+            Minutes = Walk(random, (double)Last, null, step, 3, nowUnix - nowUnix % 60, 60, 10 * 1440);
             Days = Walk(random, (double)Last, (double)PrevClose, step, 40, KstDayStart(nowUnix), 86400, 3 * 365);
         }
 
