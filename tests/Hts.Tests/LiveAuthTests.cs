@@ -81,10 +81,14 @@ public sealed class LiveAuthTests
         server.Session.LoggedOut += (_, _) => loggedOut++;
         await Task.Delay(TimeSpan.FromSeconds(2));
 
-        // Two calls at once: refresh tokens are single-use, so only one refresh may go out.
-        var users = await Task.WhenAll(server.Api.GetUserAsync(), server.Api.GetUserAsync());
+        // Two calls at once: refresh tokens are single-use, so only one refresh may go out; the POST
+        // is sent again with its body.
+        var user = server.Api.GetUserAsync();
+        var cash = server.Api.RequestCashAsync(1, 1_000);
+        await Task.WhenAll(user, cash);
 
-        Assert.All(users, u => Assert.Equal("demo", u.UserId));
+        Assert.Equal("demo", user.Result.UserId);
+        Assert.Contains("입금", cash.Result);
         Assert.Equal(1, server.RefreshCalls);
         Assert.NotEqual(before.AccessToken, server.Tokens.Load()!.AccessToken);
         Assert.Equal(0, loggedOut);
