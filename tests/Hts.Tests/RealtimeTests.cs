@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
+using Hts.App.Services;
 using Hts.Core.Auth;
 using Hts.Core.Models;
 using Hts.Core.Realtime;
@@ -46,14 +47,14 @@ public sealed class RealtimeTests
     }
 
     [Fact]
-    public async Task MarketOrderBringsItsOrderEvent()
+    public async Task MarketOrderEventReachesTheOrderEventBus()
     {
         await using var server = await (await LiveServer.StartAsync()).LoginAsync();
-        var socket = new OrderEventSocket(ApiBase(server), UserId(server), AccessToken(server), _ => Task.FromResult(false));
+        var bus = new OrderEventBus();
+        var service = new OrderEventSocketService(new OrderEventSocket(ApiBase(server), UserId(server), AccessToken(server), _ => Task.FromResult(false)), bus);
         var received = new TaskCompletionSource<OrderEventMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-        socket.MessageReceived += (_, message) => received.TrySetResult(message);
-        using var cts = new CancellationTokenSource(Timeout);
-        var run = socket.RunAsync(cts.Token);
+        bus.Received += (_, message) => received.TrySetResult(message);
+        await service.StartAsync(CancellationToken.None);
 
         // Events are not kept for later, so orders go in (buy, then close with a sell) until the socket has connected.
         for (var i = 0; !received.Task.IsCompleted && i < 40; i++)
@@ -64,8 +65,7 @@ public sealed class RealtimeTests
 
         var message = await received.Task.WaitAsync(Timeout);
         Assert.Equal(("completed", "marketOrder", "S&P500미니", 1m), (message.Status, message.Gbn, message.StockName, message.Quantity));
-        await cts.CancelAsync();
-        await run.WaitAsync(Timeout);
+        await service.StopAsync(CancellationToken.None).WaitAsync(Timeout);
     }
 
     [Fact]
