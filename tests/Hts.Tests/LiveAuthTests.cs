@@ -87,8 +87,8 @@ public sealed class LiveAuthTests
         var cash = server.Api.RequestCashAsync(1, 1_000);
         await Task.WhenAll(user, cash);
 
-        Assert.Equal("demo", user.Result.UserId);
-        Assert.Contains("입금", cash.Result);
+        Assert.Equal("demo", (await user).UserId);
+        Assert.Contains("입금", await cash);
         Assert.Equal(1, server.RefreshCalls);
         Assert.NotEqual(before.AccessToken, server.Tokens.Load()!.AccessToken);
         Assert.Equal(0, loggedOut);

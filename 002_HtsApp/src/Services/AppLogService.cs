@@ -61,7 +61,7 @@ public sealed class AppLogService : IDisposable
     }
 
     /// <summary>앱 시작/슬러그 리로드 등에 등록한 민감 문자열(슬러그/응답 token)을 로그에서 숨김 처리 대상으로 추가.</summary>
-    public static void RegisterSensitiveValue(string value)
+    public static void RegisterSensitiveValue(string? value)
     {
         // Values shorter than 4 characters are rejected, since replacing them would mask ordinary
         // text.

@@ -9,7 +9,7 @@ public sealed class AppUpdateService
 {
     private readonly UpdateManager? _manager;
 
-    public AppUpdateService(string feedUrl)
+    public AppUpdateService(string? feedUrl)
     {
         if (string.IsNullOrWhiteSpace(feedUrl))
             return;
@@ -31,7 +31,7 @@ public sealed class AppUpdateService
     /// <summary>
     /// These members assume IsAvailable is true and throw NullReferenceException when it is false.
     /// </summary>
-    public Task<UpdateInfo> CheckAsync(CancellationToken ct = default) => _manager!.CheckForUpdatesAsync();
+    public Task<UpdateInfo?> CheckAsync(CancellationToken ct = default) => _manager!.CheckForUpdatesAsync();
 
     public async Task DownloadAsync(UpdateInfo info, IProgress<int>? progress = null, CancellationToken ct = default)
     {

@@ -6,7 +6,7 @@ namespace Hts.App.Services;
 public interface IStopOrderDialogService
 {
     /// <summary>彈出溢價/滑價互斥輸入對話框。</summary>
-    Task<StopOrderDialogResult> AskAsync(StopOrderDialogParams parameters);
+    Task<StopOrderDialogResult?> AskAsync(StopOrderDialogParams parameters);
 
     /// <summary>程式化取消對話框。</summary>
     void CancelCurrent();

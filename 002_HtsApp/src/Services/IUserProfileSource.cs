@@ -10,5 +10,5 @@ public interface IUserProfileSource
     /// <summary>
     /// 取得目前登入呼叫端的使用者資料。
     /// </summary>
-    Task<UserInfo> GetUserAsync(CancellationToken cancellationToken = default);
+    Task<UserInfo?> GetUserAsync(CancellationToken cancellationToken = default);
 }
