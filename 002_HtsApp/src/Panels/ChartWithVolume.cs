@@ -637,7 +637,22 @@ public partial class ChartWithVolume : UserControl
         // The anchor compares the new list with the previous one, so it runs before the list is
         // stored.
         if (candles.Count > 0)
+        {
+            // A full window drops its oldest bars from this same list when a tick opens a new bar.
+            // That is the same series, so a panned view keeps its end time and the price alerts stay.
+            if (ReferenceEquals(candles, _candles) && candles[0].Ohlc.DateTime > _firstCandleTime)
+            {
+                _firstCandleTime = candles[0].Ohlc.DateTime;
+                if (_viewEndTime is DateTime viewEndTime)
+                {
+                    int end = candles.Count;
+                    while (end > 0 && candles[end - 1].Ohlc.DateTime > viewEndTime)
+                        end--;
+                    _viewEndIndex = end > 0 ? end : null;
+                }
+            }
             UpdateViewAnchor(candles);
+        }
 
         _candles = candles;
         _lastPrice = last;
