@@ -1,3 +1,4 @@
+// Part of the HtsServer stand-in for the trading backend: the REST endpoints the client calls.
 using System.Security.Claims;
 using System.Text;
 using Hts.Core.Models;

@@ -1,3 +1,4 @@
+// Part of the HtsServer stand-in for the trading backend: the seed data read from hts-data.json.
 using System.Text.Json.Serialization;
 using Hts.Core.Models;
 

@@ -1,3 +1,4 @@
+// Part of the HtsServer stand-in for the trading backend: the in-memory state every answer comes from.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -1,3 +1,4 @@
+// Part of the HtsServer stand-in for the trading backend: access (JWT) and refresh tokens.
 using System.Security.Cryptography;
 using Hts.Core.Models;
 using Microsoft.IdentityModel.JsonWebTokens;
