@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using Hts.Core.Models;
+using Hts.Core.Realtime;
 
 namespace Hts.Server;
 
@@ -37,7 +38,7 @@ public static partial class HtsServerApp
         var mover = MoveAsync();
         try
         {
-            while (await ReceiveAsync(socket, stop.Token) is { } frame)
+            while (await WebSocketText.ReceiveAsync(socket, stop.Token) is { } frame)
             {
                 SubscriptionMessage? subscription;
                 try
@@ -98,7 +99,7 @@ public static partial class HtsServerApp
             await sendLock.WaitAsync(stop.Token);
             try
             {
-                await SendAsync(socket, JsonSerializer.Serialize(new Dictionary<string, object> { ["header"] = header, ["body"] = body }), stop.Token);
+                await WebSocketText.SendAsync(socket, JsonSerializer.Serialize(new Dictionary<string, object> { ["header"] = header, ["body"] = body }), stop.Token);
             }
             finally
             {
@@ -146,7 +147,7 @@ public static partial class HtsServerApp
         try
         {
             await foreach (var message in events.Reader.ReadAllAsync(stop.Token))
-                await SendAsync(socket, JsonSerializer.Serialize(message), stop.Token);
+                await WebSocketText.SendAsync(socket, JsonSerializer.Serialize(message), stop.Token);
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
         {
@@ -162,7 +163,7 @@ public static partial class HtsServerApp
         {
             try
             {
-                while (await ReceiveAsync(socket, stop.Token) is not null)
+                while (await WebSocketText.ReceiveAsync(socket, stop.Token) is not null)
                 {
                 }
             }
@@ -184,7 +185,7 @@ public static partial class HtsServerApp
         using var _ = socket;
         try
         {
-            while (await ReceiveAsync(socket, context.RequestAborted) is { } frame)
+            while (await WebSocketText.ReceiveAsync(socket, context.RequestAborted) is { } frame)
             {
                 ChatMessageEntry stored;
                 try
@@ -195,7 +196,7 @@ public static partial class HtsServerApp
                 {
                     continue; // unreadable, empty or muted: nothing stored, nothing echoed
                 }
-                await SendAsync(socket, JsonSerializer.Serialize(stored), context.RequestAborted);
+                await WebSocketText.SendAsync(socket, JsonSerializer.Serialize(stored), context.RequestAborted);
             }
         }
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
@@ -221,23 +222,4 @@ public static partial class HtsServerApp
         }
         return await context.WebSockets.AcceptWebSocketAsync();
     }
-
-    /// <summary>The next whole text message, or null when the client closes.</summary>
-    private static async Task<string?> ReceiveAsync(WebSocket socket, CancellationToken ct)
-    {
-        var buffer = new byte[8192];
-        using var message = new MemoryStream();
-        while (true)
-        {
-            var result = await socket.ReceiveAsync(buffer, ct);
-            if (result.MessageType == WebSocketMessageType.Close)
-                return null;
-            message.Write(buffer, 0, result.Count);
-            if (result.EndOfMessage)
-                return Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
-        }
-    }
-
-    private static Task SendAsync(WebSocket socket, string text, CancellationToken ct) =>
-        socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, ct);
 }

@@ -6,7 +6,7 @@ namespace Hts.Core.Realtime;
 /// <summary>
 /// 웹소켓 텍스트 프레임 송수신 도우미.
 /// </summary>
-internal static class WebSocketText
+public static class WebSocketText
 {
     /// <summary>
     /// 다음 텍스트 메시지 하나를 끝까지 읽는다. 서버가 닫으면 null.
