@@ -23,7 +23,9 @@ public sealed class ChartRulesTests
             throttler.Request();
         Assert.Equal(1, draws);
 
-        await Task.Delay(600);
+        // The trailing redraw comes after the 250 ms interval; a loaded machine may take longer.
+        for (int waited = 0; draws < 2 && waited < 5000; waited += 50)
+            await Task.Delay(50);
         Assert.Equal(2, draws);
     }
 

@@ -40,8 +40,9 @@ public sealed class RealtimeTests
         var tick = await price.Task.WaitAsync(Timeout);
         var ladder = (await book.Task.WaitAsync(Timeout)).OrderBook!;
         Assert.Equal("OVC", tick.TrCode);
-        Assert.Equal(5945m, tick.Price!.CurrentPrice);
-        Assert.Equal(5945.25m, ladder.OfferPrice1);
+        // The feed moves a tick a second, so the frames are checked against the tick grid, not one price.
+        Assert.Equal(0m, tick.Price!.CurrentPrice!.Value % 0.25m);
+        Assert.Equal(0.25m, ladder.OfferPrice1 - ladder.BidPrice1);
         await cts.CancelAsync();
         await run.WaitAsync(Timeout);
     }
