@@ -8,11 +8,9 @@ namespace Hts.Core.Models;
 public sealed class ExchangeRate
 {
     [JsonPropertyName("usd")]
-    [JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)]
     public decimal Usd { get; set; }
 
     [JsonPropertyName("hkd")]
-    [JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)]
     public decimal Hkd { get; set; }
 
     [JsonPropertyName("updateTime")]

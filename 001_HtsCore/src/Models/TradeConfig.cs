@@ -14,6 +14,5 @@ public sealed class TradeConfig
     public int MaxLeverage { get; set; }
 
     [JsonPropertyName("marginRate")]
-    [JsonNumberHandling(JsonNumberHandling.AllowReadingFromString)]
     public decimal MarginRate { get; set; }
 }
