@@ -645,9 +645,7 @@ public partial class ChartWithVolume : UserControl
                 _firstCandleTime = candles[0].Ohlc.DateTime;
                 if (_viewEndTime is DateTime viewEndTime)
                 {
-                    int end = candles.Count;
-                    while (end > 0 && candles[end - 1].Ohlc.DateTime > viewEndTime)
-                        end--;
+                    int end = FindCandleIndexByTime(candles, viewEndTime) + 1;
                     _viewEndIndex = end > 0 ? end : null;
                 }
             }
