@@ -27,15 +27,13 @@ public static class PositionStopExtensions
         this IOrderService orderService, MockPosition position, decimal? profit, decimal? loss,
         CancellationToken cancellationToken)
     {
-        if (position.OrderCode is null)
-            return new PositionStopResult(false);
-
         try
         {
             await orderService.PlaceStopOrderAsync(new StopOrderPlaceRequest(
                 position.StCode,
                 position.StName,
-                position.OrderCode,
+                // The caller picks only positions that have an order code.
+                position.OrderCode!,
                 position.IsBuy,
                 position.Quantity,
                 profit ?? 0m,
