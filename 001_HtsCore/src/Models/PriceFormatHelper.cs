@@ -9,13 +9,8 @@ public static class PriceFormatHelper
     /// Decimals of the price step 1/StTickSize: 4 gives 0.25 (2), 0.001 gives 1000 (0). A zero or
     /// negative tick size gives 2.
     /// </summary>
-    public static int DecimalsForTickSize(decimal tickSize)
-    {
-        if (tickSize <= 0m)
-            return 2;
-        // A step that never ends in decimal (1/3) is cut at 8 digits.
-        return Math.Min(PriceSanity.FractionDigits(1m / tickSize), 8);
-    }
+    public static int DecimalsForTickSize(decimal tickSize) =>
+        tickSize <= 0m ? 2 : PriceSanity.FractionDigits(1m / tickSize);
 
     /// <summary>Number format string for prices, e.g. "N2".</summary>
     public static string ForTickSize(decimal tickSize) => "N" + DecimalsForTickSize(tickSize);
