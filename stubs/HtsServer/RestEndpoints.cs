@@ -38,7 +38,7 @@ public static class RestEndpoints
         api.MapGet("user/stocklist", (ServerState s) => s.GetStocks());
         api.MapGet("user/quotes/snapshot", (ServerState s) => s.GetSnapshots());
         api.MapGet("user/getPnt", (ServerState s, ClaimsPrincipal u) => s.GetPoint(Id(u)));
-        api.MapPost("user/ebest/tkn", (ServerState s, ClaimsPrincipal u) => new TokenResponse { AccessToken = s.IssueQuoteToken(Id(u)) });
+        api.MapPost("user/ebest/tkn", (ServerState s) => new TokenResponse { AccessToken = s.IssueQuoteToken() });
         api.MapGet("user/userAccount", (ServerState s, ClaimsPrincipal u) => s.GetAccount(Id(u)));
         api.MapGet("user/exc", (ServerState s) => s.GetExchangeRate());
         api.MapGet("user/settings", (ServerState s, ClaimsPrincipal u) => s.GetSettings(Id(u)));

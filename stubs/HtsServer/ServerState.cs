@@ -35,7 +35,7 @@ public sealed partial class ServerState
     private readonly Dictionary<string, UserState> _users = new(StringComparer.Ordinal);
     private readonly Dictionary<string, StockState> _stocks = new(StringComparer.Ordinal);
     private readonly List<(Notice Row, NoticeDetail Detail)> _notices = [];
-    private readonly Dictionary<string, string> _quoteTokens = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _quoteTokens = new(StringComparer.Ordinal);
     private readonly string _rateTime = Now();
     private int _nextOrderId;
     private int _nextChatId;
@@ -72,12 +72,6 @@ public sealed partial class ServerState
     {
         lock (_gate)
             return userId is not null && _users.TryGetValue(userId, out var user) && user.Password == password;
-    }
-
-    public bool UserExists(string userId)
-    {
-        lock (_gate)
-            return _users.ContainsKey(userId);
     }
 
     public UserInfo GetUser(string userId)
@@ -133,20 +127,20 @@ public sealed partial class ServerState
 
     public TradeConfig GetTradeConfig() => Clone(_data.TradeConfig);
 
-    /// <summary>Issues the quote-feed token a user subscribes with.</summary>
-    public string IssueQuoteToken(string userId)
+    /// <summary>Issues a quote-feed token to subscribe with.</summary>
+    public string IssueQuoteToken()
     {
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         lock (_gate)
-            _quoteTokens[token] = userId;
+            _quoteTokens.Add(token);
         return token;
     }
 
-    /// <summary>The user a quote-feed token was issued to, or null.</summary>
-    public string? QuoteTokenUser(string token)
+    /// <summary>True for a token issued by <see cref="IssueQuoteToken"/>.</summary>
+    public bool IsQuoteToken(string token)
     {
         lock (_gate)
-            return _quoteTokens.GetValueOrDefault(token);
+            return _quoteTokens.Contains(token);
     }
 
     // ---------- 공지 / 채팅 ----------
@@ -428,17 +422,16 @@ public sealed partial class ServerState
 
     /// <summary>
     /// Moves a stock's price by whole ticks (a trade of one lot), then fills the pending limit orders
-    /// and TP/SL stops the new price reaches. Returns the new price.
+    /// and TP/SL stops the new price reaches.
     /// </summary>
-    public decimal MovePrice(string stCode, int ticks)
+    public void MovePrice(string stCode, int ticks)
     {
         var events = new List<(string, OrderEventMessage)>();
-        decimal last;
         lock (_gate)
         {
             var stock = _stocks.TryGetValue(stCode, out var s) ? s : throw new RuleException("종목을 찾을 수 없습니다.", StatusCodes.Status404NotFound);
             var step = Step(stock.Info);
-            last = Math.Max(step, stock.Last + ticks * step);
+            var last = Math.Max(step, stock.Last + ticks * step);
             stock.Record(last, 1, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             foreach (var user in _users.Values)
             {
@@ -450,7 +443,6 @@ public sealed partial class ServerState
             }
         }
         Raise(events);
-        return last;
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ public static partial class HtsServerApp
                     continue;
                 }
                 // Only a quote token issued by user/ebest/tkn subscribes, and only a stock's own channels.
-                if (subscription is null || state.QuoteTokenUser(subscription.Header.Token) is null ||
+                if (subscription is null || !state.IsQuoteToken(subscription.Header.Token) ||
                     !stocks.TryGetValue(subscription.Body.TrKey.Trim(), out var stock) ||
                     (subscription.Body.TrCode != stock.StTrchcd && subscription.Body.TrCode != stock.StTrhgcd))
                     continue;
