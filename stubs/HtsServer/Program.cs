@@ -20,7 +20,7 @@ namespace Hts.Server
         public static WebApplication Build(string[] args)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
-            var state = ServerState.Load(Path.Combine(AppContext.BaseDirectory, builder.Configuration["DataFile"] ?? "hts-data.json"));
+            var state = ServerState.Load(Path.Combine(AppContext.BaseDirectory, "hts-data.json"));
             var tokens = new TokenService(builder.Configuration);
             builder.Services.AddSingleton(state);
             builder.Services.AddSingleton(tokens);
@@ -56,12 +56,11 @@ namespace Hts.Server
         }
 
         /// <summary>
-        /// Starts the server on 127.0.0.1 at the given port (0 = a free one); the bound address is
-        /// <c>app.Urls.First()</c>.
+        /// Starts the server on a free 127.0.0.1 port; the bound address is <c>app.Urls.First()</c>.
         /// </summary>
-        public static async Task<WebApplication> StartAsync(int port = 0, params string[] args)
+        public static async Task<WebApplication> StartAsync(params string[] args)
         {
-            var app = Build([.. args, "--urls", $"http://127.0.0.1:{port}"]);
+            var app = Build([.. args, "--urls", "http://127.0.0.1:0"]);
             await app.StartAsync();
             return app;
         }

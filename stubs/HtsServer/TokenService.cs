@@ -11,20 +11,16 @@ namespace Hts.Server;
 /// </summary>
 public sealed class TokenService
 {
+    private static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(7);
     private readonly object _gate = new();
     private readonly Dictionary<string, (string UserId, DateTime ExpiresUtc)> _refreshTokens = new(StringComparer.Ordinal);
     private readonly TimeSpan _accessLifetime;
-    private readonly TimeSpan _refreshLifetime;
 
     public TokenService(IConfiguration configuration)
     {
-        // Without a configured key every run signs with a new one, so tokens die with the process.
-        var key = configuration["Jwt:Key"] is { Length: >= 32 } text
-            ? System.Text.Encoding.UTF8.GetBytes(text)
-            : RandomNumberGenerator.GetBytes(32);
-        SigningKey = new SymmetricSecurityKey(key);
+        // Every run signs with a new key, so tokens die with the process.
+        SigningKey = new SymmetricSecurityKey(RandomNumberGenerator.GetBytes(32));
         _accessLifetime = TimeSpan.FromSeconds(configuration.GetValue("Jwt:AccessTokenSeconds", 900));
-        _refreshLifetime = TimeSpan.FromHours(configuration.GetValue("Jwt:RefreshTokenHours", 168));
     }
 
     public SymmetricSecurityKey SigningKey { get; }
@@ -43,7 +39,7 @@ public sealed class TokenService
         });
         var refresh = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         lock (_gate)
-            _refreshTokens[refresh] = (userId, now + _refreshLifetime);
+            _refreshTokens[refresh] = (userId, now + RefreshLifetime);
         return new TokenResponse { AccessToken = access, RefreshToken = refresh };
     }
 
