@@ -313,8 +313,6 @@ public sealed partial class ServerState
             {
                 OrderCode = request.OrderCode, StName = stock.Info.StName, Jongmok = stock.Info.StCode,
                 Gubun = sign > 0 ? Buy : Sell,
-                ProfitTicks = profitPrice == 0 ? 0 : (int)Math.Round(Math.Abs(profitPrice - position.AvgPrice) / step),
-                LossTicks = lossPrice == 0 ? 0 : (int)Math.Round(Math.Abs(position.AvgPrice - lossPrice) / step),
                 ProfitPrice = profitPrice, LossPrice = lossPrice, AvgPrice = position.AvgPrice, AddTime = Now(),
             }));
             order.StopLoss = 1;
@@ -601,7 +599,6 @@ public sealed partial class ServerState
     {
         user.Stops.Remove(stop);
         stop.Entry.Status = (int)status;
-        stop.Entry.StopPrice = price;
         stop.Entry.TreatyPrice = price;
         stop.Entry.CompleteTime = Now();
         user.StopHistory.Add(stop.Entry);
@@ -672,7 +669,6 @@ public sealed partial class ServerState
             Rate = stock.PrevClose == 0 ? 0 : decimal.Round(diff / stock.PrevClose * 100m, 2),
             Sign = diff > 0 ? "2" : diff < 0 ? "5" : "3",
             Open = (decimal)today.Open, High = (decimal)today.High, Low = (decimal)today.Low, Volume = (decimal)today.Volume,
-            AsOf = DateTime.UtcNow.ToString("o"),
         };
     }
 
