@@ -308,13 +308,13 @@ public sealed partial class ServerState
             var step = Step(stock.Info);
             var profitPrice = request.ProfitAmount > 0 ? RoundToStep(position.AvgPrice + sign * request.ProfitAmount / perPrice, step) : 0m;
             var lossPrice = request.LossAmount > 0 ? RoundToStep(position.AvgPrice - sign * request.LossAmount / perPrice, step) : 0m;
-            user.Stops.RemoveAll(s => s.Entry.OrderCode == request.OrderCode);
-            user.Stops.Add(new StopRow(new StopLossHistoryEntry
+            user.Stops.RemoveAll(s => s.OrderCode == request.OrderCode);
+            user.Stops.Add(new StopLossHistoryEntry
             {
                 OrderCode = request.OrderCode, StName = stock.Info.StName, Jongmok = stock.Info.StCode,
                 Gubun = sign > 0 ? Buy : Sell,
                 ProfitPrice = profitPrice, LossPrice = lossPrice, AvgPrice = position.AvgPrice, AddTime = Now(),
-            }));
+            });
             order.StopLoss = 1;
             return $"{stock.Info.StName} TP/SL이 설정되었습니다. (익절 {(profitPrice == 0 ? "-" : profitPrice)} / 손절 {(lossPrice == 0 ? "-" : lossPrice)})";
         }
@@ -325,10 +325,10 @@ public sealed partial class ServerState
         lock (_gate)
         {
             var user = User(userId);
-            var stop = user.Stops.FirstOrDefault(s => s.Entry.OrderCode == orderCode)
+            var stop = user.Stops.FirstOrDefault(s => s.OrderCode == orderCode)
                 ?? throw new RuleException("설정된 TP/SL이 없습니다.", StatusCodes.Status404NotFound);
             FinishStop(user, stop, StopLossStatus.ReleasedByUser, 0m);
-            return $"{stop.Entry.StName} TP/SL이 해제되었습니다.";
+            return $"{stop.StName} TP/SL이 해제되었습니다.";
         }
     }
 
@@ -435,7 +435,7 @@ public sealed partial class ServerState
             {
                 foreach (var row in user.Orders.Where(r => r.Order.Status == Pending && r.Order.Jongmok == stCode && Marketable(r.Order, last)).ToList())
                     Fill(user, stock, row, row.Order.OrderPrice, "limit", events);
-                foreach (var stop in user.Stops.Where(st => st.Entry.Jongmok == stCode && StopReached(st.Entry, last)).ToList())
+                foreach (var stop in user.Stops.Where(st => st.Jongmok == stCode && StopReached(st, last)).ToList())
                     if (user.Positions.TryGetValue(stCode, out var position))
                         CloseAtMarket(user, stock, position, "stl_execute", events);
             }
@@ -576,7 +576,7 @@ public sealed partial class ServerState
         {
             user.Positions.Remove(code);
             var status = gbn switch { "clearing" => StopLossStatus.ClearedByUser, "stl_execute" => StopLossStatus.Executed, _ => StopLossStatus.ReleasedByUser };
-            foreach (var stop in user.Stops.Where(s => s.Entry.Jongmok == code).ToList())
+            foreach (var stop in user.Stops.Where(s => s.Jongmok == code).ToList())
                 FinishStop(user, stop, status, price);
             user.Orders.RemoveAll(r => r.Order.Jongmok == code && r.Order.Status == Filled);
         }
@@ -595,14 +595,14 @@ public sealed partial class ServerState
         events.Add((user.Seed.UserId, Event("completed", gbn, order, price)));
     }
 
-    private static void FinishStop(UserState user, StopRow stop, StopLossStatus status, decimal price)
+    private static void FinishStop(UserState user, StopLossHistoryEntry stop, StopLossStatus status, decimal price)
     {
         user.Stops.Remove(stop);
-        stop.Entry.Status = (int)status;
-        stop.Entry.TreatyPrice = price;
-        stop.Entry.CompleteTime = Now();
-        user.StopHistory.Add(stop.Entry);
-        foreach (var row in user.Orders.Where(r => r.Order.OrderCode == stop.Entry.OrderCode))
+        stop.Status = (int)status;
+        stop.TreatyPrice = price;
+        stop.CompleteTime = Now();
+        user.StopHistory.Add(stop);
+        foreach (var row in user.Orders.Where(r => r.Order.OrderCode == stop.OrderCode))
             row.Order.StopLoss = 0;
     }
 
@@ -711,14 +711,12 @@ public sealed partial class ServerState
         public Dictionary<string, PositionRow> Positions { get; } = new(StringComparer.Ordinal);
         public List<TradeHistoryEntry> Trades { get; } = [];
         public List<CashHistoryEntry> Cash { get; } = [];
-        public List<StopRow> Stops { get; } = [];
+        public List<StopLossHistoryEntry> Stops { get; } = [];
         public List<StopLossHistoryEntry> StopHistory { get; } = [];
         public List<ChatMessageEntry> Chat { get; } = [];
     }
 
     private sealed record OrderRow(MyOrder Order, int Leverage);
-
-    private sealed record StopRow(StopLossHistoryEntry Entry);
 
     private sealed class PositionRow
     {
