@@ -2,7 +2,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Hts.Core.Models;
 
 namespace Hts.Server;
@@ -19,7 +18,7 @@ public sealed class RuleException(string message, int statusCode = StatusCodes.S
 /// 대역 서버의 메모리 상태: 사용자별 주문·포지션·체결·스탑·입출금·설정·채팅과 종목 시세·봉.
 /// 모든 변경은 하나의 잠금 안에서 하고, 주문 이벤트는 잠금 밖에서 <see cref="OrderEvent"/>로 알린다.
 /// </summary>
-public sealed partial class ServerState
+public sealed class ServerState
 {
     private const int Buy = 2;
     private const int Sell = 1;
@@ -165,13 +164,8 @@ public sealed partial class ServerState
     {
         lock (_gate)
         {
-            var user = User(userId);
-            if (user.Seed.UserLevel == 8)
-                throw new RuleException("채팅이 제한된 사용자입니다.", StatusCodes.Status403Forbidden);
-            if (string.IsNullOrWhiteSpace(content))
-                throw new RuleException("메시지를 입력하세요.");
-            var entry = new ChatMessageEntry { Id = ++_nextChatId, Sender = userId, Content = content.Trim(), Timestamp = DateTime.UtcNow.ToString("o") };
-            user.Chat.Add(entry);
+            var entry = new ChatMessageEntry { Id = ++_nextChatId, Sender = userId, Content = content, Timestamp = DateTime.UtcNow.ToString("o") };
+            User(userId).Chat.Add(entry);
             return Clone(entry);
         }
     }
@@ -444,15 +438,14 @@ public sealed partial class ServerState
     }
 
     /// <summary>
-    /// Candles of a stock (its code or root code without the month suffix) between two unix times:
-    /// interval "1".."60" minutes, "1D" or "1W", the newest <paramref name="limit"/> of them.
+    /// Candles of a stock between two unix times: interval "1".."60" minutes, "1D" or "1W", the
+    /// newest <paramref name="limit"/> of them.
     /// </summary>
     public List<ChartCandle> GetCandles(string name, long from, long to, string interval, int limit)
     {
         lock (_gate)
         {
-            var stock = _stocks.Values.FirstOrDefault(s => s.Info.StCode == name || MonthSuffix().Replace(s.Info.StCode, "") == name)
-                ?? throw new RuleException("종목을 찾을 수 없습니다.", StatusCodes.Status404NotFound);
+            var stock = _stocks.TryGetValue(name, out var s) ? s : throw new RuleException("종목을 찾을 수 없습니다.", StatusCodes.Status404NotFound);
             Func<long, long> bucket;
             List<Bar> source;
             if (interval == "1D")
@@ -696,9 +689,6 @@ public sealed partial class ServerState
     private static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
     private static T Clone<T>(T value) => JsonSerializer.Deserialize<T>(JsonSerializer.SerializeToUtf8Bytes(value))!;
-
-    [GeneratedRegex("[A-Z][0-9]{2}$")]
-    private static partial Regex MonthSuffix();
 
     private sealed class UserState(UserSeed seed, UserSettings settings)
     {

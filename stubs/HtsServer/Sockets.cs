@@ -192,9 +192,9 @@ public static partial class HtsServerApp
                 {
                     stored = state.AddChat(userId, JsonSerializer.Deserialize<ChatMessageEntry>(frame)?.Content);
                 }
-                catch (Exception ex) when (ex is JsonException or RuleException)
+                catch (JsonException)
                 {
-                    continue; // unreadable, empty or muted: nothing stored, nothing echoed
+                    continue; // unreadable: nothing stored, nothing echoed
                 }
                 await WebSocketText.SendAsync(socket, JsonSerializer.Serialize(stored), context.RequestAborted);
             }
