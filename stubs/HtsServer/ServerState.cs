@@ -421,7 +421,7 @@ public sealed class ServerState
         var events = new List<(string, OrderEventMessage)>();
         lock (_gate)
         {
-            var stock = _stocks.TryGetValue(stCode, out var s) ? s : throw new RuleException("종목을 찾을 수 없습니다.", StatusCodes.Status404NotFound);
+            var stock = Stock(stCode);
             var step = Step(stock.Info);
             var last = Math.Max(step, stock.Last + ticks * step);
             stock.Record(last, 1, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
@@ -445,7 +445,7 @@ public sealed class ServerState
     {
         lock (_gate)
         {
-            var stock = _stocks.TryGetValue(name, out var s) ? s : throw new RuleException("종목을 찾을 수 없습니다.", StatusCodes.Status404NotFound);
+            var stock = Stock(name);
             Func<long, long> bucket;
             List<Bar> source;
             if (interval == "1D")
@@ -478,7 +478,7 @@ public sealed class ServerState
         lock (_gate)
         {
             var user = User(userId);
-            var stock = _stocks.TryGetValue(stockCode, out var s) ? s : throw new RuleException("종목을 찾을 수 없습니다.", StatusCodes.Status404NotFound);
+            var stock = Stock(stockCode);
             if (gbn is not (Buy or Sell))
                 throw new RuleException("매수/매도 구분이 올바르지 않습니다.");
             var price = limitPrice ?? stock.Last;
@@ -667,6 +667,9 @@ public sealed class ServerState
 
     private UserState User(string userId) =>
         _users.TryGetValue(userId, out var user) ? user : throw new RuleException("사용자를 찾을 수 없습니다.", StatusCodes.Status401Unauthorized);
+
+    private StockState Stock(string stCode) =>
+        _stocks.TryGetValue(stCode, out var stock) ? stock : throw new RuleException("종목을 찾을 수 없습니다.", StatusCodes.Status404NotFound);
 
     private static OrderRow PendingRow(UserState user, string orderCode) =>
         user.Orders.FirstOrDefault(r => r.Order.OrderCode == orderCode && r.Order.Status == Pending)
