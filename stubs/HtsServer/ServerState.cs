@@ -636,7 +636,8 @@ public sealed class ServerState
 
     private static decimal PointValue(StockInfo info) => info.StTickValue * info.StTickSize;
 
-    private static decimal Step(StockInfo info) => info.StTickSize > 0 ? 1m / info.StTickSize : 1m;
+    /// <summary>The price step of one tick.</summary>
+    public static decimal Step(StockInfo info) => info.StTickSize > 0 ? 1m / info.StTickSize : 1m;
 
     private static decimal RoundToStep(decimal price, decimal step) => Math.Max(step, Math.Round(price / step) * step);
 

@@ -111,7 +111,7 @@ public static partial class HtsServerApp
     /// <summary>Five offers above and five bids below the last price, one tick apart.</summary>
     private static Dictionary<string, object?> OrderBook(StockInfo stock, decimal last)
     {
-        var step = stock.StTickSize > 0 ? 1m / stock.StTickSize : 1m;
+        var step = ServerState.Step(stock);
         var book = new Dictionary<string, object?>();
         for (var level = 1; level <= 5; level++)
         {
