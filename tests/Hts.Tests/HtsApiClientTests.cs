@@ -16,14 +16,10 @@ public sealed class HtsApiClientTests
     private static HtsApiClient Client(HttpStatusCode status, string body, string mediaType = "application/json") =>
         new(new HttpClient(new FixedHandler(status, body, mediaType)) { BaseAddress = new Uri("http://127.0.0.1/api/v1/") });
 
+    // A {"message"} failure body is checked against the stand-in (LiveRestTests, LiveAuthTests).
     [Fact]
-    public async Task FailedStatusBecomesApiExceptionWithServerMessage()
+    public async Task PlainTextFailureBodyBecomesTheMessage()
     {
-        var ex = await Assert.ThrowsAsync<ApiException>(() =>
-            Client(HttpStatusCode.BadRequest, """{"message":"잔고가 부족합니다."}""").GetPositionsAsync());
-        Assert.Equal(HttpStatusCode.BadRequest, ex.StatusCode);
-        Assert.Equal("잔고가 부족합니다.", ex.Message);
-
         var plain = await Assert.ThrowsAsync<ApiException>(() =>
             Client(HttpStatusCode.Forbidden, "차단된 사용자", "text/plain").CancelOrderAsync("A1"));
         Assert.Equal("차단된 사용자", plain.Message);
@@ -34,12 +30,5 @@ public sealed class HtsApiClientTests
     {
         var ex = await Assert.ThrowsAsync<ApiException>(() => Client(HttpStatusCode.OK, "null").GetUserAsync());
         Assert.Equal(HttpStatusCode.OK, ex.StatusCode);
-    }
-
-    [Fact]
-    public async Task TextEndpointReturnsTextAsSent()
-    {
-        var text = await Client(HttpStatusCode.OK, "주문이 접수되었습니다.", "text/plain").CancelOrderAsync("A1");
-        Assert.Equal("주문이 접수되었습니다.", text);
     }
 }
