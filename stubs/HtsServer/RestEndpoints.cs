@@ -66,7 +66,7 @@ public static class RestEndpoints
         api.MapMethods("user/password", [HttpMethods.Patch], (PasswordChangeRequest body, ServerState s, ClaimsPrincipal u) =>
         {
             s.ChangePassword(Id(u), body.CurrentPassword, body.NewPassword);
-            return Text("비밀번호가 변경되었습니다.");
+            return Results.NoContent();
         });
         api.MapPost("user/chat/search", (ChatSearchRequest body, ServerState s, ClaimsPrincipal u) => s.ListChat(Id(u), body.Limit));
 

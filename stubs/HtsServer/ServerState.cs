@@ -102,8 +102,6 @@ public sealed class ServerState
             var user = User(userId);
             if (user.Password != currentPassword)
                 throw new RuleException("현재 비밀번호가 일치하지 않습니다.");
-            if (string.IsNullOrWhiteSpace(newPassword))
-                throw new RuleException("새 비밀번호를 입력하세요.");
             user.Password = newPassword;
         }
     }
