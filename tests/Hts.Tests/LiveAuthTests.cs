@@ -29,7 +29,7 @@ internal sealed class LiveServer : IAsyncDisposable
     public int RefreshCalls { get; private set; }
 
     public static async Task<LiveServer> StartAsync(params string[] args) =>
-        new(await HtsServerApp.StartAsync([.. args, "--Logging:LogLevel:Default=Warning"]),
+        new(await HtsServerApp.StartAsync(args),
             Path.Combine(Path.GetTempPath(), "hts-tests", Guid.NewGuid().ToString("N"), "tokens.json"));
 
     /// <summary>Signs in as the data file's demo user and stores the tokens.</summary>
