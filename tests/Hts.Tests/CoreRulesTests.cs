@@ -30,4 +30,12 @@ public sealed class CoreRulesTests
         Assert.Null(TradingHoursGate.Check(new StockInfo { StCode = "X", StName = "X" }, DateTime.UtcNow));
         Assert.Equal("거래시간 설정이 올바르지 않습니다.", TradingHoursGate.Check(Stock(start: "8시"), DateTime.UtcNow));
     }
+
+    [Fact]
+    public void PriceFormatFollowsTickStep()
+    {
+        Assert.Equal("N2", PriceFormatHelper.ForTickSize(4m));      // whole tick size: 0.25 steps
+        Assert.Equal("N0", PriceFormatHelper.ForTickSize(0.001m));  // fractional tick size: 1000 steps
+        Assert.Equal(6, PriceFormatHelper.DecimalsForTickSize(200000m));
+    }
 }

@@ -31,4 +31,11 @@ public sealed class HtsApiClientTests
         var ex = await Assert.ThrowsAsync<ApiException>(() => Client(HttpStatusCode.OK, "null").GetUserAsync());
         Assert.Equal(HttpStatusCode.OK, ex.StatusCode);
     }
+
+    [Fact]
+    public async Task TextEndpointReturnsTextAsSent()
+    {
+        var text = await Client(HttpStatusCode.OK, "주문이 접수되었습니다.", "text/plain").CancelOrderAsync("A1");
+        Assert.Equal("주문이 접수되었습니다.", text);
+    }
 }
