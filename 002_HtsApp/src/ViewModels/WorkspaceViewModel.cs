@@ -67,10 +67,9 @@ public partial class WorkspaceViewModel : ObservableObject
 
     private void EnsureTabs()
     {
-        // The tabs are rebuilt only when their count differs from the number of registered
-        // defaults. Callers remove dynamic tabs first so that the count reflects only the
-        // defaults.
-        if (PanelTabs.Count == _defaults.Count)
+        // The tabs are rebuilt only when the count of default (non-dynamic) tabs differs from the
+        // number of registered defaults, so open clones keep their tabs.
+        if (PanelTabs.Count(t => !IsDynamic(t.Panel)) == _defaults.Count)
         {
             return;
         }
