@@ -44,10 +44,11 @@ public sealed class LiveRestTests
     {
         await using var server = await (await LiveServer.StartAsync()).LoginAsync();
 
-        await server.Api.UpdateUserSettingsAsync(new UserSettings { AutoOv = true, OrderFilledSell = true });
+        await server.Api.UpdateUserSettingsAsync(new UserSettings { AutoOv = true, OrderConfirmBuy = false });
         var settings = await server.Api.GetUserSettingsAsync();
 
-        Assert.True(settings.AutoOv && settings.OrderFilledSell);
+        // Both differ from the data file's defaults.
+        Assert.True(settings.AutoOv);
         Assert.False(settings.OrderConfirmBuy);
     }
 

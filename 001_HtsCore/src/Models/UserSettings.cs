@@ -8,28 +8,28 @@ namespace Hts.Core.Models;
 public sealed class UserSettings
 {
     [JsonPropertyName("orderConfirmBuy")]
-    public bool OrderConfirmBuy { get; set; }
+    public bool OrderConfirmBuy { get; set; } = true;
 
     [JsonPropertyName("orderConfirmSell")]
-    public bool OrderConfirmSell { get; set; }
+    public bool OrderConfirmSell { get; set; } = true;
 
     [JsonPropertyName("orderConfirmModify")]
-    public bool OrderConfirmModify { get; set; }
+    public bool OrderConfirmModify { get; set; } = true;
 
     [JsonPropertyName("orderConfirmCancel")]
-    public bool OrderConfirmCancel { get; set; }
+    public bool OrderConfirmCancel { get; set; } = true;
 
     [JsonPropertyName("orderFilledBuy")]
-    public bool OrderFilledBuy { get; set; }
+    public bool OrderFilledBuy { get; set; } = true;
 
     [JsonPropertyName("orderFilledSell")]
-    public bool OrderFilledSell { get; set; }
+    public bool OrderFilledSell { get; set; } = true;
 
     [JsonPropertyName("orderRejected")]
-    public bool OrderRejected { get; set; }
+    public bool OrderRejected { get; set; } = true;
 
     [JsonPropertyName("depositWithdrawal")]
-    public bool DepositWithdrawal { get; set; }
+    public bool DepositWithdrawal { get; set; } = true;
 
     [JsonPropertyName("autoOv")]
     public bool AutoOv { get; set; }
