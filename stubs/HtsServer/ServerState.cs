@@ -26,7 +26,6 @@ public sealed class ServerState
     private const int Filled = 2;
     private const int PriceTypeMarket = 1;
     private const int PriceTypeLimit = 2;
-    private static readonly TimeSpan Kst = TimeSpan.FromHours(9);
     private static readonly string[] DateFormats = ["yyyy-MM-dd", "yyyyMMdd"];
 
     private readonly object _gate = new();
@@ -55,7 +54,7 @@ public sealed class ServerState
             _stocks[seed.Info.StCode] = new StockState(seed, nowUnix);
         for (var i = 0; i < data.Notices.Count; i++)
         {
-            var time = DateTime.Now.AddDays(i - data.Notices.Count).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            var time = DateTime.UtcNow.AddDays(i - data.Notices.Count).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             _notices.Add((new Notice { Id = i + 1, Subject = data.Notices[i].Subject, AddTime = time }, data.Notices[i]));
         }
     }
@@ -447,10 +446,10 @@ public sealed class ServerState
             Func<long, long> bucket;
             List<Bar> source;
             if (interval == "1D")
-                (source, bucket) = (stock.Days, KstDayStart);
+                (source, bucket) = (stock.Days, DayStart);
             else if (interval == "1W")
-                // Unix time 0 was a Thursday; weeks start on Monday (KST).
-                (source, bucket) = (stock.Days, t => KstDayStart(t) - (KstDayStart(t) / 86400 + 3) % 7 * 86400);
+                // Unix time 0 was a Thursday; weeks start on Monday 00:00 UTC.
+                (source, bucket) = (stock.Days, t => DayStart(t) - (t / 86400 + 3) % 7 * 86400);
             else if (int.TryParse(interval, NumberStyles.None, CultureInfo.InvariantCulture, out var minutes) && minutes is > 0 and <= 1440)
                 (source, bucket) = (stock.Minutes, t => t - t % (minutes * 60L));
             else
@@ -686,7 +685,8 @@ public sealed class ServerState
     private static bool InRange(string time, DateTime start, DateTime end) =>
         DateTime.TryParse(time, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) && t.Date >= start && t.Date <= end;
 
-    private static long KstDayStart(long unix) => (unix + (long)Kst.TotalSeconds) / 86400 * 86400 - (long)Kst.TotalSeconds;
+    // Days start at UTC midnight, as the client's bar floor (CandleTickUpdater.FloorBarTime) has them.
+    private static long DayStart(long unix) => unix - unix % 86400;
 
     private static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
@@ -743,7 +743,7 @@ public sealed class ServerState
             var random = new Random(seed.Info.Id);
             var step = (double)Step(seed.Info);
             Minutes = Walk(random, (double)Last, null, step, 3, nowUnix - nowUnix % 60, 60, 10 * 1440);
-            Days = Walk(random, (double)Last, (double)PrevClose, step, 40, KstDayStart(nowUnix), 86400, 3 * 365);
+            Days = Walk(random, (double)Last, (double)PrevClose, step, 40, DayStart(nowUnix), 86400, 3 * 365);
         }
 
         public StockInfo Info { get; }
@@ -757,7 +757,7 @@ public sealed class ServerState
         {
             Last = price;
             Update(Minutes, nowUnix - nowUnix % 60, (double)price, (double)quantity);
-            Update(Days, KstDayStart(nowUnix), (double)price, (double)quantity);
+            Update(Days, DayStart(nowUnix), (double)price, (double)quantity);
         }
 
         private static void Update(List<Bar> bars, long start, double price, double quantity)
