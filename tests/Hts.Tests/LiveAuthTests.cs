@@ -95,6 +95,18 @@ public sealed class LiveAuthTests
     }
 
     [Fact]
+    public async Task ConcurrentRefreshesAllSucceed()
+    {
+        await using var server = await (await LiveServer.StartAsync()).LoginAsync();
+
+        // At startup the app, the user sockets and the request handler may refresh at once with one
+        // single-use refresh token: each waits for the one before and uses the token it saved.
+        var results = await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => server.Auth.TryRefreshAsync(server.Tokens)));
+
+        Assert.Equal([true, true, true], results);
+    }
+
+    [Fact]
     public async Task FailedRefreshRaisesLoggedOut()
     {
         await using var server = await LiveServer.StartAsync();

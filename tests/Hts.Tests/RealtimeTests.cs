@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using Hts.App.Services;
+using Hts.Core.Api;
 using Hts.Core.Auth;
 using Hts.Core.Models;
 using Hts.Core.Realtime;
@@ -138,11 +139,34 @@ public sealed class RealtimeTests
     }
 
     [Fact]
-    public async Task NoEBestTokenLeavesTheQuoteSocketOff()
+    public async Task NoEBestTokenLeavesTheQuoteSocketOffUntilANewSignIn()
     {
-        var socket = new MarketDataSocket("ws://127.0.0.1:9/ws/quotes", _ => Task.FromResult<string?>("access"), _ => Task.FromResult<string?>(null));
+        await using var server = await LiveServer.StartAsync();
+        server.Tokens.Save(new TokenResponse { AccessToken = "not.a.token", RefreshToken = "unknown" });
+        var loggedOut = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var loggedOutCount = 0;
+        server.Session.LoggedOut += (_, _) => { loggedOutCount++; loggedOut.TrySetResult(); };
+        // As App.GetEBestTokenAsync: a refused call gives no eBest token.
+        var socket = new MarketDataSocket(ApiBase(server).Replace("http", "ws") + "/ws/quotes", AccessToken(server), async ct =>
+        {
+            try { return await server.Api.GetEBestTokenAsync(ct); }
+            catch (ApiException) { return null; }
+        });
+        var tick = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var subscription = socket.Ticks.Subscribe(new ActionObserver<QuoteTick>(_ => tick.TrySetResult()));
+        using var cts = new CancellationTokenSource(Timeout * 3);
+        var run = socket.RunAsync(ct => server.Api.GetStockListAsync(ct), cts.Token);
 
-        await socket.RunAsync(_ => throw new InvalidOperationException("no stock list without a token"), CancellationToken.None).WaitAsync(Timeout);
+        // Past the retry delay, the dead session is not called again.
+        await loggedOut.Task.WaitAsync(Timeout);
+        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        Assert.False(tick.Task.IsCompleted);
+        await server.LoginAsync();
+
+        await tick.Task.WaitAsync(Timeout);
+        Assert.Equal((1, 1), (loggedOutCount, server.RefreshCalls));
+        await cts.CancelAsync();
+        await run.WaitAsync(Timeout);
     }
 
     [Fact]

@@ -11,8 +11,8 @@ namespace Hts.Core.Auth;
 public sealed class AuthRefreshHandler : DelegatingHandler
 {
     /// <summary>
-    /// One refresh at a time across all handler instances: refresh tokens are single-use, so a
-    /// second concurrent refresh with the same token would fail.
+    /// One handler refresh at a time across all instances, so a request that waited uses the token
+    /// another request just got instead of refreshing again.
     /// </summary>
     private static readonly SemaphoreSlim RefreshGate = new(1, 1);
 

@@ -10,6 +10,12 @@ namespace Hts.Core.Auth;
 /// </summary>
 public sealed class AuthService
 {
+    /// <summary>
+    /// One refresh at a time across all instances: refresh tokens are single-use, so each refresh
+    /// reads the stored one inside the gate and a caller that waited uses the token just saved.
+    /// </summary>
+    private static readonly SemaphoreSlim RefreshGate = new(1, 1);
+
     private readonly HttpClient _httpClient;
 
     public AuthService(HttpClient httpClient)
@@ -39,6 +45,14 @@ public sealed class AuthService
     {
         try
         {
+            await RefreshGate.WaitAsync(cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
+        }
+        try
+        {
             if (tokenStore.Load()?.RefreshToken is not { } refreshToken)
                 return false;
             var response = await _httpClient.PostAsJsonAsync("auth/refresh",
@@ -54,6 +68,10 @@ public sealed class AuthService
         catch (Exception)
         {
             return false;
+        }
+        finally
+        {
+            RefreshGate.Release();
         }
     }
 }

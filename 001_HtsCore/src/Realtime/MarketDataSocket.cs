@@ -24,19 +24,22 @@ public sealed class MarketDataSocket(
 
     /// <summary>
     /// 취소될 때까지 접속·구독·수신을 반복한다. 로그인 전(액세스 토큰 없음)에는 기다리고,
-    /// eBest 토큰이 없으면 오류 없이 끈 채로 끝낸다.
+    /// eBest 토큰이 없으면 로그인·갱신으로 액세스 토큰이 바뀔 때까지 오류 없이 끈 채로 기다린다.
     /// </summary>
     public async Task RunAsync(Func<CancellationToken, Task<IReadOnlyList<StockInfo>>> stockList, CancellationToken ct)
     {
+        string? refusedToken = null;
         while (!ct.IsCancellationRequested)
         {
             try
             {
                 var token = await accessToken(ct);
-                if (token is not null)
+                // A token that got no eBest token is not tried again, so a dead session calls nothing.
+                var ebest = token is null || token == refusedToken ? null : await ebestToken(ct);
+                if (ebest is null)
+                    refusedToken = token;
+                else
                 {
-                    if (await ebestToken(ct) is not { } ebest)
-                        return;
                     var stocks = await stockList(ct);
                     using var socket = new ClientWebSocket();
                     socket.Options.SetRequestHeader("Authorization", $"Bearer {token}");
