@@ -171,10 +171,8 @@ public sealed class ApiAccountDataSource : IAccountDataSource
             // label.
             AccountNumber = profile.AccountNo ?? UnregisteredAccountLabel;
         }
-        catch (ApiException)
+        catch (Exception e) when (e is ApiException or HttpRequestException)
         {
-            // Only ApiException is caught here, so an HttpRequestException escapes and aborts the
-            // whole refresh before orders and positions are tried.
             AccountNumber = UnregisteredAccountLabel;
         }
     }
@@ -187,9 +185,9 @@ public sealed class ApiAccountDataSource : IAccountDataSource
         // 미체결 리스트는 종목별 미체결 조회로 만든다.
         // 미체결 행에 없는 가격유형·주문번호는 같은 종목·구분·주문수량·주문가격의 MyOrder(Status==1, 미체결)에서 보강.
         var outstanding = myOrders.Where(o => o.Status == OrderStatusOutstanding).ToList();
-        // The list is cleared before the per-stock calls, so a failure partway through leaves a
-        // partially filled list on screen.
-        PendingOrders.Clear();
+        // The rows are gathered first and replace the list only once every per-stock call has
+        // succeeded, so a failure partway through keeps the previous list on screen.
+        var pending = new List<MockPendingOrder>();
         foreach (var info in _stocks!)
         {
             // This makes one request per listed stock on every refresh, so the cost grows with the
@@ -205,7 +203,7 @@ public sealed class ApiAccountDataSource : IAccountDataSource
                     && o.OrderCount == row.OrderCount && o.OrderPrice == row.OrderPrice);
                 if (mine != null) outstanding.Remove(mine);
 
-                PendingOrders.Add(new MockPendingOrder
+                pending.Add(new MockPendingOrder
                 {
                     StCode = row.Jongmok ?? info.StCode,
                     StName = names.TryGetValue(row.Jongmok ?? "", out var n) ? n : mine?.StName ?? row.Jongmok ?? info.StCode,
@@ -218,6 +216,8 @@ public sealed class ApiAccountDataSource : IAccountDataSource
                 });
             }
         }
+        PendingOrders.Clear();
+        foreach (var order in pending) PendingOrders.Add(order);
     }
 
     private async Task RefreshPositionsAsync(Dictionary<string, string> names, CancellationToken cancellationToken)
