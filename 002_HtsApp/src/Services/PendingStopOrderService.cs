@@ -43,10 +43,11 @@ public sealed class PendingStopOrderService
     private readonly object _gate = new();
     private readonly List<Reservation> _reservations = new();
     /// <summary>
-    /// Read and written only on the UI thread, so it needs no lock; events that arrive while an
-    /// apply runs are ignored, and the reservation stays until a later fill.
+    /// Read and written only on the UI thread, so it needs no lock; a fill that arrives while an
+    /// apply runs waits in <see cref="_queuedFills"/> and is applied when that apply ends.
     /// </summary>
     private bool _applying; // 체결 처리+포지션 상태 반영 완료까지(await 포함) 재진입 차단
+    private readonly Queue<string?> _queuedFills = new();
 
     public PendingStopOrderService(
         OrderEventBus bus,
@@ -107,7 +108,11 @@ public sealed class PendingStopOrderService
 
     private async Task ApplyAsync(string? filledStockName)
     {
-        if (_applying) return;
+        if (_applying)
+        {
+            _queuedFills.Enqueue(filledStockName);
+            return;
+        }
         _applying = true;
         try
         {
@@ -169,6 +174,8 @@ public sealed class PendingStopOrderService
         finally
         {
             _applying = false;
+            if (_queuedFills.Count > 0)
+                _ = ApplyAsync(_queuedFills.Dequeue());
         }
     }
 
