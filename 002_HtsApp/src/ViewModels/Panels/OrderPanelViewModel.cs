@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
@@ -44,11 +45,11 @@ public partial class OrderPanelViewModel : ObservableObject
     private readonly SynchronizationContext? _uiContext = SynchronizationContext.Current;
     private readonly IDisposable _tickSubscription;
     /// <summary>
-    /// Written from the tick callback and the snapshot preload, and read on the UI thread. It holds
-    /// the last known price per StCode so a newly selected symbol can show a price before its next
-    /// tick.
+    /// Written from the tick callback and the snapshot preload, and read on the UI thread, hence a
+    /// concurrent map. It holds the last known price per StCode so a newly selected symbol can show
+    /// a price before its next tick.
     /// </summary>
-    private readonly Dictionary<string, decimal> _lastPrices = [];
+    private readonly ConcurrentDictionary<string, decimal> _lastPrices = new();
     /// <summary>
     /// The trading-hours gate is re-checked every 10 seconds, so a market opening or closing
     /// updates the buttons without any user action.
@@ -340,12 +341,13 @@ public partial class OrderPanelViewModel : ObservableObject
         }
         catch (ApiException ex)
         {
-            if (wantsStop) _pendingStops.CancelFor(Symbol.StCode, IsBuy);
+            // The request's symbol and side, as the user may have changed both during the await.
+            if (wantsStop) _pendingStops.CancelFor(request.StCode, request.IsBuy);
             SetOrderMessage(ex.Message, isError: true);
         }
         catch (HttpRequestException)
         {
-            if (wantsStop) _pendingStops.CancelFor(Symbol.StCode, IsBuy);
+            if (wantsStop) _pendingStops.CancelFor(request.StCode, request.IsBuy);
             SetOrderMessage("서버에 연결할 수 없습니다.", isError: true);
         }
     }
