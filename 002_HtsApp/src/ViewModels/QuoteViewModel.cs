@@ -66,8 +66,9 @@ public partial class QuoteViewModel : ObservableObject
     public Brush PriceBrush => IsStale ? UiBrushes.Stale
         : DirectionSign switch
         {
-            "2" => UiBrushes.Up,
-            null => UiBrushes.Neutral,
+            // "1" is the upper limit and "3" unchanged.
+            "1" or "2" => UiBrushes.Up,
+            "3" or null => UiBrushes.Neutral,
             _ => UiBrushes.Down,
         };
 
@@ -83,8 +84,7 @@ public partial class QuoteViewModel : ObservableObject
     {
         IsStale = false;
         // Null fields never clear a value, so a shown price or sign only changes when a later
-        // message supplies one; DirectionSign, once set, can never return to null, so Neutral
-        // colour appears only before the first sign arrives.
+        // message supplies one; DirectionSign, once set, can never return to null.
         CurrentPrice = price.CurrentPrice ?? CurrentPrice;
         ChangeRate = price.Rate ?? ChangeRate;
         DirectionSign = price.DirectionSign ?? DirectionSign;

@@ -71,11 +71,11 @@ public partial class OrderBookPanelViewModel : ObservableObject
     public GridLength AskRowHeight => CenterCurrentPrice ? new GridLength(1.0, GridUnitType.Star) : GridLength.Auto;
     public VerticalAlignment AskLevelsAlignment => CenterCurrentPrice ? VerticalAlignment.Bottom : VerticalAlignment.Top;
 
-    /// <summary>현재가 글자색 — "2"는 상승, 부호가 없으면 보합, 그 밖은 하락색이다.</summary>
+    /// <summary>현재가 글자색 — "1"(상한)·"2"는 상승, "3"(보합)이나 부호가 없으면 보합, 그 밖은 하락색이다.</summary>
     public Brush PriceBrush => DirectionSign switch
     {
-        "2" => UiBrushes.Up,
-        null => UiBrushes.Neutral,
+        "1" or "2" => UiBrushes.Up,
+        "3" or null => UiBrushes.Neutral,
         _ => UiBrushes.Down,
     };
 

@@ -64,13 +64,13 @@ public partial class RankingRowViewModel : ObservableObject
     public string TradingValueText => TradingValue is { } tv ? NumberFormatHelper.Compact(tv) : "-";
 
     /// <summary>
-    /// Only sign "2" draws as up; "1", "3", "4", "5" and any other non-null value all fall to the
-    /// down brush, and a stale row ignores the sign entirely.
+    /// Signs "1" (upper limit) and "2" draw as up, "3" (unchanged) and no sign as neutral, and the
+    /// rest as down; a stale row ignores the sign entirely.
     /// </summary>
     public Brush PriceBrush => IsStale ? UiBrushes.Stale : DirectionSign switch
     {
-        "2" => UiBrushes.Up,
-        null => UiBrushes.Neutral,
+        "1" or "2" => UiBrushes.Up,
+        "3" or null => UiBrushes.Neutral,
         _ => UiBrushes.Down,
     };
 
