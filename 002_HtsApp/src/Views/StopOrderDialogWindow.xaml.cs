@@ -401,7 +401,18 @@ public partial class StopOrderDialogWindow : Window
         {
             return true;
         }
-        if (!TryParse(box.Text, out var value) || value <= 0 || _params.KrwPerTick is not { } perTick || perTick <= 0)
+        if (!TryParse(box.Text, out var value) || value <= 0)
+        {
+            return false;
+        }
+        // Without a KRW-per-tick value or a tick size only amount mode is offered, and the amount
+        // is kept as typed, rounded to a whole won.
+        if (_params.KrwPerTick is not { } perTick || _params.TickSize <= 0)
+        {
+            amount = Math.Round(value);
+            return amount > 0;
+        }
+        if (perTick <= 0)
         {
             return false;
         }
