@@ -275,6 +275,7 @@ public partial class WorkspaceViewModel : ObservableObject
         {
             NotifyClosed(panel);
             (panel.Panel.ViewModel as IDisposable)?.Dispose();
+            Panels.Remove(panel);
         }
         foreach (var tab in PanelTabs.Where(t => IsDynamic(t.Panel)).ToList())
         {
@@ -439,7 +440,7 @@ public partial class WorkspaceViewModel : ObservableObject
             return;
         }
         // Teardown order matters: detached windows are closed first, then dynamic view models are
-        // disposed and their tabs removed, then the remaining panels are notified before the
+        // disposed and removed with their tabs, then the remaining panels are notified before the
         // collections are cleared.
         DetachedWindowManager.CloseAll();
         RemoveDynamicPanels();
