@@ -16,9 +16,9 @@ public static class PrevCloseHelper
             // Asks for at most two daily candles: today's and the one before.
             var candles = await source.GetCandlesAsync(stCode, "1D", TimeSpan.FromDays(1), 2, CancellationToken.None);
             if (candles.Count == 0) return null;
-            // With a single candle dated today, its close is returned as the previous close.
-            if (candles.Count >= 2 && candles[^1].Ohlc.DateTime.Date >= DateTime.Today)
-                return candles[^2].Ohlc.Close;
+            // A single candle dated today leaves the previous close unknown.
+            if (candles[^1].Ohlc.DateTime.Date >= DateTime.Today)
+                return candles.Count >= 2 ? candles[^2].Ohlc.Close : null;
             return candles[^1].Ohlc.Close;
         }
         catch

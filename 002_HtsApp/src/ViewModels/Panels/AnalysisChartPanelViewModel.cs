@@ -137,6 +137,9 @@ public partial class AnalysisChartPanelViewModel : ObservableObject, IDynamicPan
     /// <summary>일봉 로드 연속 실패 횟수 — 상한 도달 시 재시도 중단.</summary>
     private int _dailyLoadRetryCount;
 
+    /// <summary>초기 종목코드 매칭을 위한 종목 목록 재시도 횟수 — 상한 도달 시 재시도 중단.</summary>
+    private int _stockListRetryCount;
+
     private string _priceFormat = "N2";
 
     /// <summary>통합 탭용 일봉 캔들.</summary>
@@ -310,6 +313,12 @@ public partial class AnalysisChartPanelViewModel : ObservableObject, IDynamicPan
         }
         catch (Exception)
         {
+            // An initial code still waiting for the list is tried again, as the candle loads are.
+            if (_pendingSymbolCode is not null && _stockListRetryCount++ < MaxReloadRetries)
+            {
+                await Task.Delay(ReloadRetryInterval);
+                await LoadStockListAsync();
+            }
             return;
         }
 
@@ -549,6 +558,7 @@ public partial class AnalysisChartPanelViewModel : ObservableObject, IDynamicPan
         if (symbol is null || Candles.Count == 0 || _minuteHistoryExhausted) return;
         var version = _loadVersion;
         var (span, count) = Intervals[Interval];
+        var requestedBefore = Candles[0].Ohlc.DateTime;
         List<MockCandle> older;
         try
         {
@@ -566,13 +576,15 @@ public partial class AnalysisChartPanelViewModel : ObservableObject, IDynamicPan
         if (version != _loadVersion) return; // 로드 도중 종목/인터벌 변경됨
         var firstTime = Candles[0].Ohlc.DateTime;
         // Only candles strictly older than the current first one are kept, so an overlapping or
-        // repeated response cannot duplicate candles; an empty result marks history as exhausted
-        // and stops further calls until the next reload.
+        // repeated response cannot duplicate candles. Only a response with nothing older than the
+        // candle it was asked from marks history as exhausted and stops further calls until the
+        // next reload; an overlapping load that an earlier one already covered does not.
         var fresh = older.Where(c => c.Ohlc.DateTime < firstTime).ToList();
         if (fresh.Count == 0)
         {
-            _minuteHistoryExhausted = true;
-            return; // 이력의 끝
+            if (!older.Any(c => c.Ohlc.DateTime < requestedBefore))
+                _minuteHistoryExhausted = true; // 이력의 끝
+            return;
         }
         Candles.InsertRange(0, fresh);
         _prependedCount += fresh.Count;
@@ -585,6 +597,7 @@ public partial class AnalysisChartPanelViewModel : ObservableObject, IDynamicPan
         var symbol = Symbol;
         if (symbol is null || DailyCandles.Count == 0 || _dailyHistoryExhausted) return;
         var version = _dailyLoadVersion;
+        var requestedBefore = DailyCandles[0].Ohlc.DateTime;
         List<MockCandle> older;
         try
         {
@@ -600,7 +613,8 @@ public partial class AnalysisChartPanelViewModel : ObservableObject, IDynamicPan
         var fresh = older.Where(c => c.Ohlc.DateTime < firstTime).ToList();
         if (fresh.Count == 0)
         {
-            _dailyHistoryExhausted = true;
+            if (!older.Any(c => c.Ohlc.DateTime < requestedBefore))
+                _dailyHistoryExhausted = true;
             return;
         }
         DailyCandles.InsertRange(0, fresh);
