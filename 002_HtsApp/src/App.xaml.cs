@@ -434,14 +434,15 @@ public partial class App : Application
         configuration[key] ?? throw new InvalidOperationException($"appsettings.json에 {key} 설정이 필요합니다.");
 
     /// <summary>
-    /// async void: base.OnExit runs only after the host has stopped and been disposed.
+    /// WPF does not wait for an async handler here, so the host is stopped on a pool thread and
+    /// waited for; base.OnExit runs only after the host has stopped and been disposed.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
-        if (_host is not null)
+        if (_host is { } host)
         {
-            await _host.StopAsync();
-            _host.Dispose();
+            Task.Run(() => host.StopAsync()).GetAwaiter().GetResult();
+            host.Dispose();
         }
         base.OnExit(e);
     }

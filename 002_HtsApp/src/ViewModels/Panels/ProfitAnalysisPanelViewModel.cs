@@ -67,9 +67,9 @@ public partial class ProfitAnalysisPanelViewModel : ObservableObject
         }
         catch (Exception)
         {
-            // The failure path returns before the version check and leaves the previous figures,
-            // curve and rows in place; only the message changes.
-            StatusMessage = "체결 내역을 불러오지 못했습니다.";
+            // A failure leaves the previous figures, curve and rows in place; only the message
+            // changes, and only while no later refresh has started.
+            if (version == _loadVersion) StatusMessage = "체결 내역을 불러오지 못했습니다.";
             return;
         }
         if (version != _loadVersion) return;
